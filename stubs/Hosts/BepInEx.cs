@@ -1,7 +1,7 @@
 /*
  * Stand-in for BepInEx, the mod loader: a plain host that lets the plug-in's code run. A plug-in
- * is a MonoBehaviour whose config is the file <GUID>.cfg in Paths.ConfigPath; a setting is read
- * when bound, and a setting missing from the file is written there with its default.
+ * is a MonoBehaviour whose config is the file <GUID>.cfg in Paths.ConfigPath, read when the first
+ * setting is bound; a setting missing from the file is written there with its default.
  */
 using System;
 using System.Collections.Generic;
@@ -87,9 +87,13 @@ namespace BepInEx.Configuration
         readonly string path;
         readonly List<(string section, string key, string value, string description)> entries = new List<(string, string, string, string)>();
 
-        public ConfigFile(string configPath)
+        bool read;
+
+        public ConfigFile(string configPath) => path = configPath;
+
+        void Read()
         {
-            path = configPath;
+            read = true;
             if (!File.Exists(path)) return;
             string section = "";
             foreach (var line in File.ReadAllLines(path).Select(l => l.Trim()))
@@ -103,6 +107,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            if (!read) Read();
             int index = entries.FindIndex(e => e.section == section && e.key == key);
             if (index >= 0)
             {

@@ -35,6 +35,13 @@ namespace Items_Mod_For_Gamble.Patches
         /// </summary>
         private static Coroutine _activeBoostCoroutine = null;
 
+        // Each game's own timings, kept until a boost ends, so a boost that replaces a running
+        // one restores them and not the boosted values.
+        private static readonly Dictionary<Slots, (float spin, int count)> originalGameDurations = new Dictionary<Slots, (float spin, int count)>();
+        private static readonly Dictionary<Wheel, float> originalWheelDurations = new Dictionary<Wheel, float>();
+        private static readonly Dictionary<RouletteWheel, float> originalRouletteDurations = new Dictionary<RouletteWheel, float>();
+        private static readonly Dictionary<RouletteWheel, float> originalRouletteBallDuration = new Dictionary<RouletteWheel, float>();
+
         [HarmonyPrefix]
         public static bool Prefix(Microphone __instance, bool isPressed)
         {
@@ -105,13 +112,6 @@ namespace Items_Mod_For_Gamble.Patches
             float originalBoostDuration = _boostDuration;
             float speedFactor = finalMultiplier;
 
-            // Originals are kept per instance, so each game gets back its own values and only
-            // games that were changed are restored.
-            var originalGameDurations = new Dictionary<Slots, (float spin, int count)>();
-            var originalWheelDurations = new Dictionary<Wheel, float>();
-            var originalRouletteDurations = new Dictionary<RouletteWheel, float>();
-            var originalRouletteBallDuration = new Dictionary<RouletteWheel, float>();
-
             // Only games present when the boost starts are changed; games spawned later keep
             // normal timings.
             var games = GameObject.FindObjectsByType<Slots>(FindObjectsSortMode.None);
@@ -123,9 +123,9 @@ namespace Items_Mod_For_Gamble.Patches
                     var countField = typeof(Slots).GetField("spinCount", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (spinField != null && countField != null)
                     {
-                        float origSpin = (float)spinField.GetValue(game);
-                        int origCount = (int)countField.GetValue(game);
-                        originalGameDurations[game] = (origSpin, origCount);
+                        if (!originalGameDurations.ContainsKey(game))
+                            originalGameDurations[game] = ((float)spinField.GetValue(game), (int)countField.GetValue(game));
+                        (float origSpin, int origCount) = originalGameDurations[game];
 
                         // Each spin gets fewer seconds but more reel steps. With factor 3,
                         // spinDuration 3 becomes 1 and spinCount 20 becomes 60; the results are
@@ -152,8 +152,9 @@ namespace Items_Mod_For_Gamble.Patches
                     var durationField = typeof(Wheel).GetField("spinDuration", BindingFlags.NonPublic | BindingFlags.Instance);
                     if (durationField != null)
                     {
-                        float origDur = (float)durationField.GetValue(wheel);
-                        originalWheelDurations[wheel] = origDur;
+                        if (!originalWheelDurations.ContainsKey(wheel))
+                            originalWheelDurations[wheel] = (float)durationField.GetValue(wheel);
+                        float origDur = originalWheelDurations[wheel];
                         // The result is clamped to 1–10 s, so 2 s at factor 4.5 gives about 0.44
                         // s, which is raised to 1 s.
                         float newDur = origDur / speedFactor;
@@ -175,8 +176,9 @@ namespace Items_Mod_For_Gamble.Patches
 
                     if (spinField != null)
                     {
-                        float origSpin = (float)spinField.GetValue(rw);
-                        originalRouletteDurations[rw] = origSpin;
+                        if (!originalRouletteDurations.ContainsKey(rw))
+                            originalRouletteDurations[rw] = (float)spinField.GetValue(rw);
+                        float origSpin = originalRouletteDurations[rw];
                         float newSpin = origSpin / speedFactor;
                         // Roulette spin may run up to 15 s, and the ball drop is kept to 0.3–3 s;
                         // e.g. a 4 s ball drop at factor 3 becomes about 1.33 s.
@@ -185,8 +187,9 @@ namespace Items_Mod_For_Gamble.Patches
                     }
                     if (ballField != null)
                     {
-                        float origBall = (float)ballField.GetValue(rw);
-                        originalRouletteBallDuration[rw] = origBall;
+                        if (!originalRouletteBallDuration.ContainsKey(rw))
+                            originalRouletteBallDuration[rw] = (float)ballField.GetValue(rw);
+                        float origBall = originalRouletteBallDuration[rw];
                         float newBall = origBall / speedFactor;
                         newBall = Mathf.Clamp(newBall, 0.3f, 3f);
                         ballField.SetValue(rw, newBall);
@@ -253,6 +256,11 @@ namespace Items_Mod_For_Gamble.Patches
                     }
                 }
             }
+
+            originalGameDurations.Clear();
+            originalWheelDurations.Clear();
+            originalRouletteDurations.Clear();
+            originalRouletteBallDuration.Clear();
 
             // Clearing the handle tells the next use that there is no boost to stop.
             _activeBoostCoroutine = null;
