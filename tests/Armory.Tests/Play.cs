@@ -31,6 +31,9 @@ static class Play
         return item;
     }
 
+    public static GameObject Prefab(string name) =>
+        TryConnect.RuntimeItemRegistry.GetRegisteredItemInfos().First(i => i.Spawnable.spawnableName == name).Spawnable.prefab;
+
     public static object Field(object target, string name) => HarmonyLib.AccessTools.Field(target.GetType(), name).GetValue(target);
 
     public static float Timing<T>(GameBase game, string field) => (float)HarmonyLib.AccessTools.Field(typeof(T), field).GetValue(game);
