@@ -198,16 +198,16 @@ public class ItemUseTests
         Host.Use(world, drink);
 
         Assert.True(drink == null);
-        Assert.Equal(1f, Play.Timing<Slots>(world.slots, "spinDuration"));
+        Assert.Equal(1f, (float)Play.Field(world.slots, "spinDuration"));
         Assert.Equal(60, (int)Play.Field(world.slots, "spinCount"));
-        Assert.Equal(2f, Play.Timing<Wheel>(world.wheel, "spinDuration"));
-        Assert.Equal(2f, Play.Timing<Wheel>(world.roulette, "spinDuration"));
-        Assert.Equal(4f / 3f, Play.Timing<RouletteWheel>(world.roulette, "ballDropDuration"), 4);
+        Assert.Equal(2f, (float)Play.Field(world.wheel, "spinDuration"));
+        Assert.Equal(2f, (float)Play.Field(world.roulette, "spinDuration"));
+        Assert.Equal(4f / 3f, (float)Play.Field(world.roulette, "ballDropDuration"), 4);
         HostLoop.Run(90f);
-        Assert.Equal(3f, Play.Timing<Slots>(world.slots, "spinDuration"));
+        Assert.Equal(3f, (float)Play.Field(world.slots, "spinDuration"));
         Assert.Equal(20, (int)Play.Field(world.slots, "spinCount"));
-        Assert.Equal(6f, Play.Timing<Wheel>(world.wheel, "spinDuration"));
-        Assert.Equal(4f, Play.Timing<RouletteWheel>(world.roulette, "ballDropDuration"));
+        Assert.Equal(6f, (float)Play.Field(world.wheel, "spinDuration"));
+        Assert.Equal(4f, (float)Play.Field(world.roulette, "ballDropDuration"));
     }
 
     [Fact]
@@ -219,11 +219,11 @@ public class ItemUseTests
         Host.Use(world, Play.Hold(world, "Energy Drink"));
 
         HostLoop.Run(70f);
-        Assert.Equal(2f, Play.Timing<Wheel>(world.wheel, "spinDuration"));
+        Assert.Equal(2f, (float)Play.Field(world.wheel, "spinDuration"));
         HostLoop.Run(25f);
-        Assert.Equal(6f, Play.Timing<Wheel>(world.wheel, "spinDuration"));
-        Assert.Equal(3f, Play.Timing<Slots>(world.slots, "spinDuration"));
-        Assert.Equal(4f, Play.Timing<RouletteWheel>(world.roulette, "ballDropDuration"));
+        Assert.Equal(6f, (float)Play.Field(world.wheel, "spinDuration"));
+        Assert.Equal(3f, (float)Play.Field(world.slots, "spinDuration"));
+        Assert.Equal(4f, (float)Play.Field(world.roulette, "ballDropDuration"));
     }
 
     [Fact]

@@ -36,8 +36,6 @@ static class Play
 
     public static object Field(object target, string name) => HarmonyLib.AccessTools.Field(target.GetType(), name).GetValue(target);
 
-    public static float Timing<T>(GameBase game, string field) => (float)HarmonyLib.AccessTools.Field(typeof(T), field).GetValue(game);
-
     public static void SetOrgans(World world, bool present)
     {
         foreach (OrganType organ in Enum.GetValues(typeof(OrganType)))
