@@ -733,6 +733,11 @@ public static class NetworkManagerRegistrationPatch
                                 assetIdField.SetValue(networkId, assetId);
                                 UnityEngine.Debug.Log($"[Armory] Set assetId for {item.Key} to {assetId}");
                             }
+                            else
+                            {
+                                // The prefab is registered below under the id it already carries.
+                                assetId = currentId;
+                            }
                         }
                         
                         // Add the prefab to the NetworkManager's spawnPrefabs list if not already present

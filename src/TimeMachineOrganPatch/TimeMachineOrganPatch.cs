@@ -280,10 +280,8 @@ namespace TimeMachineOrganPatch
 
             var currentState = GetCurrentBuffState();
 
-            // Empty states are not stored. While a player has no buff entries, no samples
-            // accumulate, and a rewind over that span uses an older non-empty sample or skips the
-            // player.
-            if (currentState != null && currentState.Count > 0)
+            // Empty states are stored too, so a rewind to a time without buffs writes back none.
+            if (currentState != null)
             {
                 _history.Add(new BuffStateRecord
                 {
@@ -338,7 +336,7 @@ namespace TimeMachineOrganPatch
             catch (Exception ex)
             {
                 // Any reflection or cast failure is logged, and the entries read so far are
-                // returned, possibly none, which RecordCurrentState then drops if empty.
+                // returned, possibly none.
                 Debug.LogError($"[TimeMachine] Error getting buff state: {ex.Message}");
             }
 

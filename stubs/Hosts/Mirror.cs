@@ -18,7 +18,17 @@ namespace Mirror
     {
         public static readonly Dictionary<uint, GameObject> prefabs = new Dictionary<uint, GameObject>();
 
-        public static void RegisterPrefab(GameObject prefab, uint newAssetId) => prefabs[newAssetId] = prefab;
+        /// <summary>Refuses a prefab whose identity already carries another asset id.</summary>
+        public static void RegisterPrefab(GameObject prefab, uint newAssetId)
+        {
+            uint current = prefab.GetComponent<NetworkIdentity>()?.assetId ?? 0;
+            if (current != 0 && current != newAssetId)
+            {
+                Debug.LogError($"Could not register '{prefab.name}' to {newAssetId}: it already has asset id {current}");
+                return;
+            }
+            prefabs[newAssetId] = prefab;
+        }
     }
 
     public class NetworkBehaviour : MonoBehaviour { }

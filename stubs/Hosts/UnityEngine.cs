@@ -36,6 +36,12 @@ namespace UnityEngine
         public static void Destroy(Object obj)
         {
             if (IsNull(obj)) return;
+            // As in Unity, what a frame destroys is gone at the end of that frame.
+            if (Engine.inFrame)
+            {
+                Engine.pendingDestroy.Add(obj);
+                return;
+            }
             if (obj is Component c)
             {
                 c.gameObject.components.Remove(c);
@@ -246,6 +252,7 @@ namespace UnityEngine
             {
                 Time.frameCount++;
                 Time.now += FrameTime;
+                Engine.inFrame = true;
                 foreach (var component in Engine.objects.Where(go => go.activeSelf).SelectMany(go => go.components).ToArray())
                 {
                     if (component is Behaviour behaviour && behaviour.isActiveAndEnabled)
@@ -256,6 +263,9 @@ namespace UnityEngine
                     if (coroutine.Ready) coroutine.Step();
                 }
                 Engine.coroutines.RemoveAll(c => c.done);
+                Engine.inFrame = false;
+                Engine.pendingDestroy.ForEach(Object.Destroy);
+                Engine.pendingDestroy.Clear();
             }
         }
     }
@@ -264,6 +274,8 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
+        internal static readonly List<Object> pendingDestroy = new List<Object>();
+        internal static bool inFrame;
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         internal static void Wake(Component component) => Send(component, "Awake");

@@ -175,6 +175,11 @@ public class ItemUseTests
         Assert.Equal("35 - 350", world.slots.GetComponent<Keypad>().minMaxBetText);
         Assert.Equal(1000, (double)world.money.balance);
         Assert.True(tax == null);
+
+        // A quick click, press and release together, cuts the quota once.
+        world = Play.Start();
+        Play.Click(Play.Hold(world, "Tax Fraud"));
+        Assert.Equal(4000, (double)world.game.currentQuota, 3);
     }
 
     [Fact]
@@ -255,6 +260,13 @@ public class ItemUseTests
         Assert.Equal(2500 - 2250, (double)world.money.balance, 3);
         world.game.ProgressNextQuota();
         Assert.Equal(250, (double)world.money.balance, 3);
+
+        // A quick click, press and release together, pays and books the debt once.
+        world = Play.Start();
+        Play.Click(Play.Hold(world, "Debt Contract"));
+        Assert.Equal(1000 + 1250, (double)world.money.balance, 3);
+        world.game.ProgressNextQuota();
+        Assert.Equal(2250 - 1875, (double)world.money.balance, 3);
     }
 
     [Fact]
@@ -270,5 +282,11 @@ public class ItemUseTests
         Assert.Equal($"seed {SeededRandomManager.Instance.seed}, money 800, tickets 40", SaveManager.Instance.savedGame);
         Assert.NotEqual(0, SeededRandomManager.Instance.seed);
         Assert.Equal("HomeScene", SceneManager.GetActiveScene().name);
+
+        // A quick click, press and release together, restarts once.
+        world = Play.Start();
+        Play.Click(Play.Hold(world, "R Key"));
+        Assert.Equal(800, (double)world.money.balance, 3);
+        Assert.Equal(40, world.money.ticketBalance);
     }
 }

@@ -31,6 +31,14 @@ static class Play
         return item;
     }
 
+    /// <summary>A quick click: press and release in one frame, then two seconds of game time.</summary>
+    public static void Click(Item item)
+    {
+        item.OnUseItem(true);
+        item.OnUseItem(false);
+        HostLoop.Run(2f);
+    }
+
     public static GameObject Prefab(string name) =>
         TryConnect.RuntimeItemRegistry.GetRegisteredItemInfos().First(i => i.Spawnable.spawnableName == name).Spawnable.prefab;
 

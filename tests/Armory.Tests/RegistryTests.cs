@@ -79,6 +79,10 @@ public class RegistryTests
         network.spawnPrefabs.Clear();
         var listedBefore = Play.Prefab("Cursed Coin");
         network.spawnPrefabs.Add(listedBefore);
+        // Another mod's prefab that already carries an asset id keeps it.
+        var other = new GameObject("Other Mod").AddComponent<OtherMod>();
+        TryConnectApi.RegisterBundledCustomItem<Juice, Lemonade>(other, new TryConnectBundledItemRegistration { Key = "preset", DisplayName = "Preset Juice" });
+        AccessTools.Field(typeof(NetworkIdentity), "_assetId").SetValue(Play.Prefab("Preset Juice").GetComponent<NetworkIdentity>(), 4242u);
 
         network.StartHost();
         network.StartHost();
@@ -89,7 +93,7 @@ public class RegistryTests
             var prefab = item.Spawnable.prefab;
             uint assetId = prefab.GetComponent<NetworkIdentity>().assetId;
             Assert.Single(network.spawnPrefabs, prefab);
-            Assert.Equal(generate.Invoke(null, new object[] { item.OwnerGuid, item.Key }), assetId);
+            Assert.Equal(item.Key == "preset" ? 4242u : generate.Invoke(null, new object[] { item.OwnerGuid, item.Key }), assetId);
             Assert.Same(prefab, NetworkClient.prefabs[assetId]);
         }
         network.StopHost();

@@ -515,7 +515,8 @@ namespace Items_Mod_For_Gamble.Patches
 
             if (itemName.Contains("r key"))
             {
-                __instance.StartCoroutine(UseRKey(__instance));
+                // Only the press starts the restart; the release is swallowed too.
+                if (isPressed) __instance.StartCoroutine(UseRKey(__instance));
                 return false;
             }
             return true;

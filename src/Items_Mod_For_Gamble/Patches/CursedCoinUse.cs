@@ -60,11 +60,11 @@ namespace Items_Mod_For_Gamble.Patches
 
             if (cursed)
             {
-                BigNumber loseAmount = game.MaxBet * 1.5 * NetworkSingleton<UpgradeManager>.Instance.GetUpgradeData(chip.NetworkHolder.GetComponent<PlayerProfile>().steamId, PlayerUpgradeType.GOLDEN); ;
                 MoneyManager money = NetworkSingleton<MoneyManager>.Instance;
 
                 if (money != null && chip.NetworkHolder != null)
                 {
+                    BigNumber loseAmount = game.MaxBet * 1.5 * NetworkSingleton<UpgradeManager>.Instance.GetUpgradeData(chip.NetworkHolder.GetComponent<PlayerProfile>().steamId, PlayerUpgradeType.GOLDEN); ;
                     money.TryChangeBalance(-loseAmount, chip.NetworkHolder.GetComponent<PlayerProfile>(), ChangeType.ITEM);
                 }
 
@@ -73,7 +73,8 @@ namespace Items_Mod_For_Gamble.Patches
             else
             {
                 game.ServerSetBet(game.MaxBet);
-                game.ApplyGoldenChip(NetworkSingleton<UpgradeManager>.Instance.GetUpgradeData(chip.NetworkHolder.GetComponent<PlayerProfile>().steamId, PlayerUpgradeType.GOLDEN));
+                // A chip with no holder applies the base factor of 1.
+                game.ApplyGoldenChip(chip.NetworkHolder == null ? 1f : NetworkSingleton<UpgradeManager>.Instance.GetUpgradeData(chip.NetworkHolder.GetComponent<PlayerProfile>().steamId, PlayerUpgradeType.GOLDEN));
             }
 
             chip.TooltipMessage = $"<color=#00ffcc>{uses} Uses Left</color>";

@@ -21,7 +21,7 @@ namespace Items_Mod_For_Gamble.Patches
             string itemName = __instance.gameObject.name.ToLower();
             if (itemName.Contains("debt contract"))
             {
-                __instance.StartCoroutine(debtRoutine(__instance));
+                if (isPressed) __instance.StartCoroutine(debtRoutine(__instance));
                 return false;
             }
             return true;
@@ -40,7 +40,8 @@ namespace Items_Mod_For_Gamble.Patches
 
             PlayerProfile profile = debt.NetworkHolder?.GetComponent<PlayerProfile>();
 
-            float multiplier = UpgradeManager.Instance.GetUpgradeData(profile.steamId, PlayerUpgradeType.Stakeholder);
+            // A contract with no holding profile pays at the base factor of 1.
+            float multiplier = profile != null ? UpgradeManager.Instance.GetUpgradeData(profile.steamId, PlayerUpgradeType.Stakeholder) : 1f;
             // 25% of the quota, scaled by Stakeholder: a quota of 1000 with multiplier 1.2 pays
             // 300.
             BigNumber giveAmount = (GameManager.Instance.currentQuota / 100) * 25 * multiplier;

@@ -22,9 +22,9 @@ namespace Items_Mod_For_Gamble.Patches
             string itemName = __instance.gameObject.name.ToLower();
             if (itemName.Contains("tax fraud"))
             {
-                // Started on any use call, press or release; the coroutine itself stops early when
-                // not on the server.
-                __instance.StartCoroutine(TaxesRoutine(__instance));
+                // Started on the press only, and the release is swallowed too; the coroutine itself
+                // stops early when not on the server.
+                if (isPressed) __instance.StartCoroutine(TaxesRoutine(__instance));
                 return false;
             }
             return true;
@@ -47,7 +47,7 @@ namespace Items_Mod_For_Gamble.Patches
 
             float roll = UnityEngine.Random.value;
 
-            float multiplier = UpgradeManager.Instance.GetUpgradeData(profile.steamId, PlayerUpgradeType.Stakeholder);
+            float multiplier = profile != null ? UpgradeManager.Instance.GetUpgradeData(profile.steamId, PlayerUpgradeType.Stakeholder) : 1f;
             // Share of the quota removed: 0.2 per unit of Stakeholder multiplier, held between 20%
             // and 75%. For example, multiplier 1.5 gives 0.3, so a quota of 1000 drops to 700.
             float reduction = Mathf.Clamp(multiplier * 0.2f, 0.2f, 0.75f);
