@@ -20,7 +20,6 @@ using Items_Mod_For_Gamble.ModdedItem;
 using Mirror;
 using System.Collections.Generic;
 using System.Reflection;
-using UnityEngine;
 
 /// <summary>
 /// Voodoo Doll is registered on top of the Coordinator type further down, so every thrown

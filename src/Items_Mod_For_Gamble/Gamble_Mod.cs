@@ -55,7 +55,7 @@ namespace Items_Mod_For_Gamble
         {
         }
 
-        // 2. CHANGE THE ACTION NAME ON AWAKE
+        // Change the action name on awake
         [HarmonyPatch(typeof(Item))]
         [HarmonyPatch("OnAwake")]
         public static class EnergyDrinkAwakePatch
@@ -99,7 +99,7 @@ namespace Items_Mod_For_Gamble
         {
 
         }
-        // 2. CHANGE THE ACTION NAME ON AWAKE
+        // Change the action name on awake
         [HarmonyPatch(typeof(Item))]
         [HarmonyPatch("OnAwake")]
         public static class BlindAwakePatch
@@ -142,7 +142,7 @@ namespace Items_Mod_For_Gamble
         {
         }
 
-        // 2. CHANGE THE ACTION NAME ON AWAKE
+        // Change the action name on awake
         [HarmonyPatch(typeof(Item))]
         [HarmonyPatch("OnAwake")]
         public static class CursedCoinAwakePatch
