@@ -40,13 +40,9 @@ namespace Items_Mod_For_Gamble.ModdedItem
 
             string name = pill.gameObject.name.ToLower();
 
-            // The braced block below is reached only when the name matched, because the return
-            // above exits otherwise.
             if (!name.Contains("experimental pills")) return;
-            {
 
-                pill.TooltipMessage = "Only works if you are missing body parts";
-            }
+            pill.TooltipMessage = "Only works if you are missing body parts";
 
             // Only the first action is relabelled; a null or empty action list leaves the labels
             // as they are.
@@ -72,19 +68,17 @@ namespace Items_Mod_For_Gamble.ModdedItem
         [HarmonyPostfix]
         static void Postfix(Item __instance)
         {
-            if (__instance is not Taser Fraud) return;
+            if (__instance is not Taser fraud) return;
 
-            string name = Fraud.gameObject.name.ToLower();
+            string name = fraud.gameObject.name.ToLower();
 
             if (!name.Contains("tax fraud")) return;
-            {
 
-                Fraud.TooltipMessage = "Lose all cash when audited";
-            }
+            fraud.TooltipMessage = "Lose all cash when audited";
 
-            if (Fraud.itemActions != null && Fraud.itemActions.Count > 0)
+            if (fraud.itemActions != null && fraud.itemActions.Count > 0)
             {
-                Fraud.itemActions.First().actionName = "Falsify Taxes";
+                fraud.itemActions.First().actionName = "Falsify Taxes";
             }
         }
     }
@@ -401,14 +395,14 @@ namespace Items_Mod_For_Gamble.Patches
             }
             else if (itemName.Contains("tax fraud"))
             {
-                var Fraud = consumable.GetComponent<Taser>();
-                if (Fraud == null) return;
+                var fraud = consumable.GetComponent<Taser>();
+                if (fraud == null) return;
 
-                Fraud.TooltipMessage = "Lose all cash when audited";
+                fraud.TooltipMessage = "Lose all cash when audited";
 
-                if (Fraud.itemActions != null && Fraud.itemActions.Count > 0)
+                if (fraud.itemActions != null && fraud.itemActions.Count > 0)
                 {
-                    Fraud.itemActions[0].actionName = "Falsify Taxes";
+                    fraud.itemActions[0].actionName = "Falsify Taxes";
                 }
             }
         }
@@ -753,7 +747,7 @@ namespace Items_Mod_For_Gamble.Patches
                 return;
             }
 
-            var organs = ((Item)drink).NetworkHolder?.GetComponent<PlayerOrgans>();
+            var organs = drink.NetworkHolder?.GetComponent<PlayerOrgans>();
             if (organs == null) return;
 
             bool leftEye = PillsUse.GetField(organs, "_localLeftEye");
@@ -783,8 +777,7 @@ namespace Items_Mod_For_Gamble.Patches
 
             if (isPressed)
             {
-                var newRoutine = drink.StartCoroutine(BlindRoutine(drink));
-                DrinkRoutineRef(drink) = newRoutine;
+                DrinkRoutineRef(drink) = drink.StartCoroutine(BlindRoutine(drink));
             }
         }
 
