@@ -64,7 +64,7 @@ namespace Items_Mod_For_Gamble.Patches
 
                 if (money != null && chip.NetworkHolder != null)
                 {
-                    BigNumber loseAmount = game.MaxBet * 1.5 * NetworkSingleton<UpgradeManager>.Instance.GetUpgradeData(chip.NetworkHolder.GetComponent<PlayerProfile>().steamId, PlayerUpgradeType.GOLDEN); ;
+                    BigNumber loseAmount = game.MaxBet * 1.5 * NetworkSingleton<UpgradeManager>.Instance.GetUpgradeData(chip.NetworkHolder.GetComponent<PlayerProfile>().steamId, PlayerUpgradeType.GOLDEN);
                     money.TryChangeBalance(-loseAmount, chip.NetworkHolder.GetComponent<PlayerProfile>(), ChangeType.ITEM);
                 }
 

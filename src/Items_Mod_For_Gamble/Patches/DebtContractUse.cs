@@ -21,13 +21,13 @@ namespace Items_Mod_For_Gamble.Patches
             string itemName = __instance.gameObject.name.ToLower();
             if (itemName.Contains("debt contract"))
             {
-                if (isPressed) __instance.StartCoroutine(debtRoutine(__instance));
+                if (isPressed) __instance.StartCoroutine(DebtRoutine(__instance));
                 return false;
             }
             return true;
         }
 
-        private static IEnumerator debtRoutine(TimeMachine debt)
+        private static IEnumerator DebtRoutine(TimeMachine debt)
         {
             yield return new WaitForSeconds(0.1f);
             if (!NetworkServer.active) yield break;
@@ -49,7 +49,7 @@ namespace Items_Mod_For_Gamble.Patches
             MoneyManager money = MoneyManager.Instance;
             if (money != null)
             {
-                money.TryChangeBalance((BigNumber)giveAmount, profile, ChangeType.Slots);
+                money.TryChangeBalance(giveAmount, profile, ChangeType.Slots);
                 // Counted only when the payout was attempted, and several contracts in one quota
                 // add up.
                 ToPay += giveAmount;

@@ -108,9 +108,7 @@ namespace Items_Mod_For_Gamble.Patches
             // In the home scene nothing is changed, so there is nothing to restore.
             if (SceneManager.GetActiveScene().name == "HomeScene") yield break;
 
-            float finalMultiplier = _speedMultiplier * stakeholderMultiplier;
-            float originalBoostDuration = _boostDuration;
-            float speedFactor = finalMultiplier;
+            float speedFactor = _speedMultiplier * stakeholderMultiplier;
 
             // Only games present when the boost starts are changed; games spawned later keep
             // normal timings.
@@ -200,7 +198,7 @@ namespace Items_Mod_For_Gamble.Patches
             float startTime = Time.time;
             // The elapsed time is polled once a second, so the boost can last up to about a second
             // past the set duration.
-            while (Time.time - startTime < originalBoostDuration)
+            while (Time.time - startTime < _boostDuration)
             {
                 yield return new WaitForSeconds(1f);
             }

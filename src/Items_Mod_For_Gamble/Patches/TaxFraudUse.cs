@@ -54,9 +54,8 @@ namespace Items_Mod_For_Gamble.Patches
 
             BigNumber removeAmount = gm.currentQuota * reduction;
             BigNumber newQuota = gm.currentQuota - removeAmount;
-            BigNumber zero = new BigNumber(0, 0);
-            if (newQuota < zero)
-                newQuota = zero;
+            if (newQuota < BigNumber.Zero)
+                newQuota = BigNumber.Zero;
 
             MoneyManager money = MoneyManager.Instance;
 
@@ -64,10 +63,7 @@ namespace Items_Mod_For_Gamble.Patches
             // quota is cut either way.
             if (roll <= 0.05)
             {
-                if (roll <= 0.05f)
-                {
-                    money.TryChangeBalance(-money.balance, profile, ChangeType.Slots);
-                }
+                money.TryChangeBalance(-money.balance, profile, ChangeType.Slots);
             }
 
             gm.currentQuota = newQuota;
