@@ -312,12 +312,12 @@ namespace TimeMachineOrganPatch
                     if (buffs != null)
                     {
                         // Get all keys in the dictionary
-                        var keysProperty = buffs.GetType().GetMethod("get_Keys");
-                        if (keysProperty != null)
+                        var keysGetter = buffs.GetType().GetMethod("get_Keys");
+                        if (keysGetter != null)
                         {
                             // The Keys result is cast to IEnumerable<PlayerBuffType>; a different
                             // key type throws here and ends in the catch.
-                            var keys = (System.Collections.Generic.IEnumerable<PlayerBuffType>)keysProperty.Invoke(buffs, null);
+                            var keys = (System.Collections.Generic.IEnumerable<PlayerBuffType>)keysGetter.Invoke(buffs, null);
                             foreach (var key in keys)
                             {
                                 // The indexer is looked up again for each key; if it is not found,
@@ -644,10 +644,10 @@ namespace TimeMachineOrganPatch
 
             UnityEngine.Debug.Log($"[TimeMachine] After wait - Time.time: {UnityEngine.Time.time:F2}");
 
-            // STEP 1: Rollback Organs
+            // Rollback organs
             yield return RollbackOrgans(rollbackSeconds);
 
-            // STEP 2: Rollback Buffs
+            // Rollback buffs
             yield return RollbackBuffs(rollbackSeconds);
 
             UnityEngine.Debug.Log($"[TimeMachine] RollbackRoutine COMPLETED");
@@ -695,7 +695,7 @@ namespace TimeMachineOrganPatch
                 
 
                 // Get the old state
-                var oldState = snapshots[0].Item2;
+                var oldState = snapshots[0].state;
 
                 foreach (var buff in oldState)
                 {
@@ -752,11 +752,11 @@ namespace TimeMachineOrganPatch
                 if (buffs != null)
                 {
                     // Use reflection to call the indexer setter
-                    var setItemMethod = buffs.GetType().GetProperty("Item",
+                    var itemProperty = buffs.GetType().GetProperty("Item",
                         new Type[] { typeof(PlayerBuffType) });
-                    if (setItemMethod != null)
+                    if (itemProperty != null)
                     {
-                        setItemMethod.SetValue(buffs, value, new object[] { buffType });
+                        itemProperty.SetValue(buffs, value, new object[] { buffType });
                     }
                 }
             }
@@ -844,7 +844,7 @@ namespace TimeMachineOrganPatch
                     continue;
                 }
 
-                var oldState = snapshots[0].Item2;
+                var oldState = snapshots[0].state;
                 // Compared against the live private fields, not the last sample, so changes made
                 // since the most recent second still count.
                 var currentState = GetCurrentOrganState(organs);
